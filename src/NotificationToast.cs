@@ -51,13 +51,7 @@ public sealed class NotificationToast : Window
         SizeToContent = SizeToContent.WidthAndHeight;
         Cursor = System.Windows.Input.Cursors.Hand;
 
-        (MaterialIconKind icon, string accent) = kind switch
-        {
-            NotifyKind.Success => (MaterialIconKind.CheckCircleOutline, "Brush.Success"),
-            NotifyKind.Warning => (MaterialIconKind.AlertOutline, "Brush.Warning"),
-            NotifyKind.Error => (MaterialIconKind.CloseCircleOutline, "Brush.Error"),
-            _ => (MaterialIconKind.InformationOutline, "Brush.Accent"),
-        };
+        (MaterialIconKind icon, string accent) = Look(kind);
 
         MaterialIcon symbol = new()
         {
@@ -119,6 +113,15 @@ public sealed class NotificationToast : Window
             Arrange();
         };
     }
+
+    /// <summary>The icon and accent brush of a kind; Dialog uses them too.</summary>
+    internal static (MaterialIconKind Icon, string Accent) Look(NotifyKind kind) => kind switch
+    {
+        NotifyKind.Success => (MaterialIconKind.CheckCircleOutline, "Brush.Success"),
+        NotifyKind.Warning => (MaterialIconKind.AlertOutline, "Brush.Warning"),
+        NotifyKind.Error => (MaterialIconKind.CloseCircleOutline, "Brush.Error"),
+        _ => (MaterialIconKind.InformationOutline, "Brush.Accent"),
+    };
 
     private static void Arrange()
     {

@@ -15,8 +15,6 @@ public readonly record struct ApiResult<T>(
     public bool Ok => Status == ApiStatus.Ok;
 }
 
-public enum ApiStatus { Ok, NotFound, Conflict, NoConnection, Failed }
-
 public sealed class ApiClient
 {
     private static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(10);
@@ -247,5 +245,5 @@ public sealed record AbsenceRequest(
     DateTime End,
     string? Note,
     string DayType,
-    string HalfDayPeriod
+    string? HalfDayPeriod
 );

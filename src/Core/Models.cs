@@ -36,6 +36,23 @@ public sealed class GeoPoint
     public static GeoPoint Empty => new();
 }
 
+public sealed class Project
+{
+    [JsonPropertyName("_id")]
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+}
+
+/// <summary>Dnešný úsek dochádzky s časmi v UTC.</summary>
+public sealed class Segment
+{
+    public DateTime? From { get; set; }
+    public DateTime? To { get; set; }
+    /// <summary>day | workplace</summary>
+    public string Type { get; set; } = "day";
+    public bool? AutoCheckOut { get; set; }
+}
+
 public sealed class TodayAttendance
 {
     public List<Segment> Segments { get; set; } = [];

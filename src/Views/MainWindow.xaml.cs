@@ -10,6 +10,12 @@ using System.Windows.Threading;
 
 namespace Teltalin.Views;
 
+/// <summary>Implemented by every page so it can load data each time it is shown.</summary>
+public interface IPage
+{
+    void OnShown();
+}
+
 /// <summary>The kiosk window — thin navigation chrome with a sidebar, and a content area.</summary>
 /// <remarks>
 /// The window hides to the tray rather than closing, so the check-in icon is always reachable.
