@@ -189,13 +189,8 @@ public sealed class AttendanceService : ObservableObject
         IsBusy = true;
         try
         {
-            GeoPoint? location = null;
-            if (employee.RequireLocationForAttendance)
-            {
-                var (point, error) = await LocationProvider.GetAsync(LocationTimeout);
-                if (error != null) return (false, error);
-                location = point;
-            }
+            var (location, error) = await LocationForAsync(employee);
+            if (error != null) return (false, error);
 
             var request = new CheckRequest(employee.Id, type) { Location = location, Note = note };
             ApiResult<System.Text.Json.Nodes.JsonNode> result;
@@ -292,16 +287,11 @@ public sealed class AttendanceService : ObservableObject
         IsBusy = true;
         try
         {
-            GeoPoint? location = null;
-            if (employee.RequireLocationForAttendance)
+            var (location, error) = await LocationForAsync(employee);
+            if (error != null)
             {
-                var (point, error) = await LocationProvider.GetAsync(LocationTimeout);
-                if (error != null)
-                {
-                    Notify("Príchod sa nepodarilo zaznamenať", error, NotifyKind.Error);
-                    return;
-                }
-                location = point;
+                Notify("Príchod sa nepodarilo zaznamenať", error, NotifyKind.Error);
+                return;
             }
             var result = await Api.CheckInAsync(new CheckRequest(employee.Id) { Location = location, Auto = true });
             if (result.Ok) Notify("Príchod zaznamenaný", $"{what} o {DateTime.Now:H:mm}.", NotifyKind.Success);
@@ -313,6 +303,10 @@ public sealed class AttendanceService : ObservableObject
         }
         await RefreshAsync();
     }
+
+    /// <summary>The position only for an employee who must send it; else neither.</summary>
+    private static async Task<(GeoPoint? Location, string? Error)> LocationForAsync(Employee employee) =>
+        employee.RequireLocationForAttendance ? await LocationProvider.GetAsync(LocationTimeout) : (null, null);
 
     private async Task AutoCheckOutAsync(DateTime at, string what)
     {
