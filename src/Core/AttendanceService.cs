@@ -20,6 +20,7 @@ public sealed class AttendanceService : ObservableObject
     private readonly SessionState _session = SessionState.Load();
     private CancellationTokenSource? _lockCheckOut;
     private DateTime? _lockedAt;
+    private int _sendingPending;
 
     private AttendanceService()
     {
@@ -125,6 +126,9 @@ public sealed class AttendanceService : ObservableObject
         var result = await Api.GetStatusAsync(AppSettings.Current.DeviceId);
         if (result is { Ok: true, Value: { } status })
         {
+            // HomeView redraws on the changes below and shows the project choice only when the
+            // list is there, so the projects are loaded first.
+            if (status.Employee is { } employee) await LoadProjectsAsync(employee);
             Employee = status.Employee;
             Employer = status.Employer;
             IsCheckedIn = status.IsCheckedIn;
@@ -135,12 +139,8 @@ public sealed class AttendanceService : ObservableObject
                 : null;
             LastSync = DateTime.Now;
             State = AppState.Ready;
-            if (status.Employee is { } employee)
-            {
-                await LoadProjectsAsync(employee);
-                // A check-out sent late changes the status, so it is read again.
-                if (await SendPendingAsync(employee.Id)) await RefreshAsync();
-            }
+            // A check-out sent late changes the status, so it is read again.
+            if (status.Employee is { } known && await SendPendingAsync(known.Id)) await RefreshAsync();
         }
         else if (result.Status == ApiStatus.NotFound)
         {
@@ -384,15 +384,24 @@ public sealed class AttendanceService : ObservableObject
     private async Task<bool> SendPendingAsync(string employeeId)
     {
         if (_session.PendingCheckOutAt is not { } at || _session.PendingCheckOutTypes.Count == 0) return false;
-        var (unsent, error) = await SendCheckOutsAsync(employeeId, _session.PendingCheckOutTypes, at);
-        if (unsent.Count > 0) return false;
+        // Refreshes overlap (the home page's and the loop's at start): only one sends it.
+        if (Interlocked.Exchange(ref _sendingPending, 1) == 1) return false;
+        try
+        {
+            var (unsent, error) = await SendCheckOutsAsync(employeeId, _session.PendingCheckOutTypes, at);
+            if (unsent.Count > 0) return false;
 
-        _session.PendingCheckOutAt = null;
-        _session.PendingCheckOutTypes = [];
-        _session.Save();
-        if (error != null) Notify("Odchod sa nepodarilo zaznamenať", error, NotifyKind.Error);
-        else Notify("Odchod zapísaný dodatočne", $"Odchod o {at:H:mm} bol odoslaný na server.", NotifyKind.Success);
-        return true;
+            _session.PendingCheckOutAt = null;
+            _session.PendingCheckOutTypes = [];
+            _session.Save();
+            if (error != null) Notify("Odchod sa nepodarilo zaznamenať", error, NotifyKind.Error);
+            else Notify("Odchod zapísaný dodatočne", $"Odchod o {at:H:mm} bol odoslaný na server.", NotifyKind.Success);
+            return true;
+        }
+        finally
+        {
+            _sendingPending = 0;
+        }
     }
 
     private void Notify(string title, string text, NotifyKind kind)

@@ -162,15 +162,20 @@ public class AttendanceServiceTests : ServerTest
         Assert.Contains(("Príchod zaznamenaný", NotifyKind.Success), _notified);
     }
 
-    [Fact]
-    public async Task SleepWhileOfflineKeepsTheCheckOutAndSendsItLaterWithItsTime()
+    /// <summary>Checked in, then put to sleep while the server is down.</summary>
+    private async Task SleepWhileOfflineAsync()
     {
         await RegisterAsync("KOVAC-9012");
         await Service.ToggleAsync("day", null);
         Settings.AutoCheckOutOnSleep = true;
-
         await StopServerAsync();
         Service.OnSuspend();
+    }
+
+    [Fact]
+    public async Task SleepWhileOfflineKeepsTheCheckOutAndSendsItLaterWithItsTime()
+    {
+        await SleepWhileOfflineAsync();
         var pending = SessionState.Load();
         Assert.Equal(["day"], pending.PendingCheckOutTypes);
         Assert.Contains(("Odchod sa odošle neskôr", NotifyKind.Warning), _notified);
@@ -180,6 +185,16 @@ public class AttendanceServiceTests : ServerTest
         Assert.False(Service.IsCheckedIn);
         Assert.Equal(pending.PendingCheckOutAt!.Value.ToUniversalTime(), Assert.Single(State.Segments).To);
         Assert.Null(SessionState.Load().PendingCheckOutAt);
+    }
+
+    [Fact]
+    public async Task OverlappingRefreshesSendThePendingCheckOutOnce()
+    {
+        await SleepWhileOfflineAsync();
+        await StartServerAsync();
+        await Task.WhenAll(Service.RefreshAsync(), Service.RefreshAsync());
+        Assert.Single(_notified, n => n.Title == "Odchod zapísaný dodatočne");
+        Assert.NotNull(Assert.Single(State.Segments).To);
     }
 
     [Fact]

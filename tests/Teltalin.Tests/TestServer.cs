@@ -22,8 +22,12 @@ internal static class TestSetup
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // The folders must exist: for a missing one GetFolderPath returns "" and the files land
+        // beside the tests.
+        foreach (var (name, dir) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+        {
+            Environment.SetEnvironmentVariable(name, Directory.CreateDirectory(Path.Combine(Root, dir)).FullName);
+        }
         Directory.CreateDirectory(UpdateDir);
 
         // One port for the whole run, so the service's ApiClient reaches every restarted server.
