@@ -34,6 +34,8 @@ public sealed class TrayIcon : IDisposable
             {
                 var settings = AppSettings.Current;
                 set(settings, !get(settings));
+                // As on the settings page: a check-in on logon only happens if the app starts with Windows.
+                if (text == Rules[0].Text && settings.AutoCheckInOnLogon && !AutoStart.IsEnabled) AutoStart.Set(true);
                 settings.Save();
                 SettingsChanged?.Invoke();
             };
