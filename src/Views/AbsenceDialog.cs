@@ -26,6 +26,18 @@ public partial class AbsenceDialog : Window
         Heading.Text = existing == null ? "Nová žiadosť o neprítomnosť" : "Upraviť žiadosť";
         SaveButton.Content = existing == null ? "Odoslať" : "Uložiť";
 
+        // End covers at least the start day — changing the start pulls the end along. Attached
+        // before an existing request is loaded, so its start sets the end too.
+        StartDate.ValueChanged += () =>
+        {
+            // Only moves the end forward. An end already on or after the new start is kept, so a
+            // multi-day range survives a start change within it.
+            if (StartDate.Value is { } start && (EndDate.Value == null || EndDate.Value < start))
+            {
+                EndDate.Value = start;
+            }
+        };
+
         if (existing != null)
         {
             // Stored timestamps are UTC — day/time granularity is shown in local time.
@@ -53,17 +65,6 @@ public partial class AbsenceDialog : Window
                     break;
             }
         }
-
-        // End covers at least the start day — changing the start pulls the end along.
-        StartDate.ValueChanged += () =>
-        {
-            // Only moves the end forward. An end already on or after the new start is kept, so a
-            // multi-day range survives a start change within it.
-            if (StartDate.Value is { } start && (EndDate.Value == null || EndDate.Value < start))
-            {
-                EndDate.Value = start;
-            }
-        };
 
         Loaded += (_, _) => EventCombo.Focus();
     }

@@ -19,7 +19,12 @@ public partial class AbsencesView : UserControl, IPage
     {
         InitializeComponent();
 
-        Month.MonthChanged += async _ => await LoadAsync();
+        // The previous month's items go first, so a failed load shows its error, not them.
+        Month.MonthChanged += async _ =>
+        {
+            List.ItemsSource = null;
+            await LoadAsync();
+        };
 
         _refresh.Tick += async (_, _) => await LoadAsync();
         IsVisibleChanged += (_, _) =>

@@ -21,7 +21,13 @@ public partial class AttendanceView : UserControl, IPage
     {
         InitializeComponent();
 
-        Month.MonthChanged += async _ => await LoadAsync();
+        // The previous month's items go first, so a failed load shows its error, not them.
+        Month.MonthChanged += async _ =>
+        {
+            List.ItemsSource = null;
+            Stats.Visibility = Visibility.Collapsed;
+            await LoadAsync();
+        };
 
         _refresh.Tick += async (_, _) => await LoadAsync();
         IsVisibleChanged += (_, _) =>

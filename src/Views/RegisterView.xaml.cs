@@ -17,8 +17,9 @@ public partial class RegisterView : UserControl
 
     private void OnCodeKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter submits the same way as the button, so the same guards apply.
-        if (e.Key == Key.Enter) OnRegister(sender, e);
+        // Enter submits the same way as the button, so the same guards apply: not while the button
+        // is disabled by a request in flight.
+        if (e.Key == Key.Enter && RegisterButton.IsEnabled) OnRegister(sender, e);
     }
 
     private async void OnRegister(object sender, RoutedEventArgs e)
