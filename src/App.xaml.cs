@@ -82,7 +82,7 @@ public partial class App : Application
             Dispatcher.BeginInvoke(new Action(ShowMainWindow)), null, Timeout.Infinite, false);
 
         // Softvérové vykresľovanie nepotrebuje GPU.
-        RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+        RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
         DispatcherUnhandledException += OnUnhandledException;
         TaskScheduler.UnobservedTaskException += (_, args) =>
         {
@@ -110,7 +110,7 @@ public partial class App : Application
         // hook receives WM_QUERYENDSESSION without the window ever being shown.
         _window = new MainWindow();
         // Odchyt konca relácie (odhlásenie / vypnutie PC).
-        HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(_window).EnsureHandle())?
+        HwndSource.FromHwnd(new WindowInteropHelper(_window).EnsureHandle())?
             .AddHook(WndProc);
 
         // Ikona musí existovať čo najskôr — inak pri starte s Windowsmi chvíľu chýba.

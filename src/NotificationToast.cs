@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using Teltalin.Core;
 using Material.Icons;
 using Material.Icons.WPF;
-using Media = System.Windows.Media;
 
 namespace Teltalin;
 
@@ -43,13 +42,13 @@ public sealed class NotificationToast : Window
         ResizeMode = ResizeMode.NoResize;
         // WPF requires WindowStyle.None when AllowsTransparency is true.
         AllowsTransparency = true;
-        Background = Media.Brushes.Transparent;
+        Background = Brushes.Transparent;
         Topmost = true;
         // The toast never takes focus away from the window the user is working in.
         ShowActivated = false;
         ShowInTaskbar = false;
         SizeToContent = SizeToContent.WidthAndHeight;
-        Cursor = System.Windows.Input.Cursors.Hand;
+        Cursor = Cursors.Hand;
 
         (MaterialIconKind icon, string accent) = Look(kind);
 

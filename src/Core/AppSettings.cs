@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TextRegex = System.Text.RegularExpressions.Regex;
+using System.Text.RegularExpressions;
 
 namespace Teltalin.Core;
 
@@ -78,7 +78,7 @@ public sealed class AppSettings
             try { File.Copy(FilePath, FilePath + ".bad", overwrite: true); } catch { }
             // Z poškodeného súboru sa zachráni aspoň DeviceId.
             var m = raw is null ? null
-                : TextRegex.Match(raw, "\"DeviceId\"\\s*:\\s*\"([^\"]+)\"");
+                : Regex.Match(raw, "\"DeviceId\"\\s*:\\s*\"([^\"]+)\"");
             if (m is { Success: true }) Current.DeviceId = m.Groups[1].Value;
         }
         // Runs after both the normal and the failed load, so a device always ends with a non-empty

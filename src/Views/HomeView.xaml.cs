@@ -1,5 +1,6 @@
 using Teltalin.Core;
 using Material.Icons;
+using Material.Icons.WPF;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -15,7 +16,7 @@ namespace Teltalin.Views;
 public partial class HomeView : UserControl, IPage
 {
     private readonly AttendanceService _service = AttendanceService.Instance;
-    private readonly DispatcherTimer _tick = new() { Interval = System.TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(1) };
     private string? _logoPath;
     private bool _updateQueued;
 
@@ -54,18 +55,18 @@ public partial class HomeView : UserControl, IPage
         // handled.
         if (_updateQueued) return;
         _updateQueued = true;
-        Dispatcher.BeginInvoke(new System.Action(() => { _updateQueued = false; UpdateAll(); }), DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(new Action(() => { _updateQueued = false; UpdateAll(); }), DispatcherPriority.Background);
     }
 
     private void UpdateAll()
     {
         var employee = _service.Employee;
-        var first = employee?.FullName.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-        var hour = System.DateTime.Now.Hour;
+        var first = employee?.FullName.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+        var hour = DateTime.Now.Hour;
         // Greeting by local hour: before 10 morning, 10 to 17 day, from 18 evening.
         var part = hour < 10 ? "Dobré ráno" : hour < 18 ? "Dobrý deň" : "Dobrý večer";
         Greeting.Text = first == null ? part : $"{part}, {first}";
-        Today.Text = Formats.Capitalize(System.DateTime.Now.ToString("dddd d. MMMM yyyy", Formats.Sk));
+        Today.Text = Formats.Capitalize(DateTime.Now.ToString("dddd d. MMMM yyyy", Formats.Sk));
 
         UpdateLogo();
 
@@ -99,10 +100,10 @@ public partial class HomeView : UserControl, IPage
             var to = s.To?.ToLocalTime();
             // An open segment runs until now; a negative span, for example when the end precedes
             // the start, is shown as 0 rather than a negative duration.
-            var duration = (to ?? System.DateTime.Now) - from;
+            var duration = (to ?? DateTime.Now) - from;
             return new SegmentRow(
                 $"{from:H:mm} – {(to == null ? "teraz" : to.Value.ToString("H:mm"))}",
-                $"{Formats.Hm(duration < System.TimeSpan.Zero ? System.TimeSpan.Zero : duration)} h",
+                $"{Formats.Hm(duration < TimeSpan.Zero ? TimeSpan.Zero : duration)} h",
                 s.AutoCheckOut == true);
         }).ToList();
 
@@ -135,13 +136,13 @@ public partial class HomeView : UserControl, IPage
         CompanyLogo.Source = null;
         // A null, blank or .svg path leaves the logo empty; those paths are never passed to
         // BitmapImage.
-        if (string.IsNullOrWhiteSpace(path) || path.EndsWith(".svg", System.StringComparison.OrdinalIgnoreCase)) return;
+        if (string.IsNullOrWhiteSpace(path) || path.EndsWith(".svg", StringComparison.OrdinalIgnoreCase)) return;
 
         try
         {
             var bitmap = new BitmapImage();
             bitmap.BeginInit();
-            bitmap.UriSource = new System.Uri(_service.Api.LogoUrl(path));
+            bitmap.UriSource = new Uri(_service.Api.LogoUrl(path));
             // OnLoad reads the whole image during load, so the source is not held open afterwards.
             bitmap.CacheOption = BitmapCacheOption.OnLoad;
             bitmap.EndInit();
@@ -186,7 +187,7 @@ public partial class HomeView : UserControl, IPage
         foreach (var (_, text, icon) in rules)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
-            var i = new Material.Icons.WPF.MaterialIcon { Kind = icon, Width = 16, Height = 16 };
+            var i = new MaterialIcon { Kind = icon, Width = 16, Height = 16 };
             i.SetResourceReference(Control.ForegroundProperty, "Brush.Success");
             row.Children.Add(i);
             row.Children.Add(new TextBlock { Text = text, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -215,7 +216,7 @@ public partial class HomeView : UserControl, IPage
         await Toggle("workplace");
     }
 
-    private async System.Threading.Tasks.Task Toggle(string type)
+    private async Task Toggle(string type)
     {
         var (ok, error) = await _service.ToggleAsync(type, Note.Text);
         // The note is cleared only after a successful toggle, so typed text survives a failure; a
