@@ -49,14 +49,13 @@ public partial class App : Application
 
         // Po aktualizácii mohla ešte bežať stará verzia; počkáme, kým sa ukončí.
         _mutex = new Mutex(false, MutexName);
-        // The "--updated" flag is checked here and again below; both checks must agree, because an
-        // updated start both waits for the mutex and stays hidden.
-        bool wait = e.Args.Contains(UpdatedArgument, StringComparer.OrdinalIgnoreCase);
+        // An updated start both waits for the mutex and stays hidden.
+        bool updated = e.Args.Contains(UpdatedArgument, StringComparer.OrdinalIgnoreCase);
         try
         {
             // After an update, the new process waits up to 20 s for the old one to release the
             // mutex. A normal start uses a zero timeout, so a second instance gives up at once.
-            _ownsMutex = _mutex.WaitOne(wait ? TimeSpan.FromSeconds(20) : TimeSpan.Zero);
+            _ownsMutex = _mutex.WaitOne(updated ? TimeSpan.FromSeconds(20) : TimeSpan.Zero);
         }
         catch (AbandonedMutexException)
         {
@@ -127,7 +126,6 @@ public partial class App : Application
             "Dostupná nová verzia", $"Teltalin {version} je pripravené. Kliknite pre inštaláciu.", NotifyKind.Info, ShowUpdate);
         updates.Start();
 
-        bool updated = e.Args.Contains(UpdatedArgument, StringComparer.OrdinalIgnoreCase);
         if (updated)
         {
             Log.Info("Aktualizované na verziu " + UpdateService.CurrentText);

@@ -11,7 +11,7 @@ public static class LocationProvider
     /// Exactly one of the two results is non-null. A denied permission returns an error
     /// immediately, without falling back to the cached fix.
     /// </summary>
-    public static async Task<(GeoPoint?, string? Error)> GetAsync(TimeSpan timeout)
+    public static async Task<(GeoPoint? Location, string? Error)> GetAsync(TimeSpan timeout)
     {
         try
         {

@@ -79,7 +79,7 @@ public partial class AbsenceDialog : Window
     {
         // Checked handlers are wired in XAML, and FullDay starts checked, so this fires before the
         // named panels below it exist.
-        if (EndPanel == null) return; // event fired during InitializeComponent
+        if (EndPanel == null) return;
         EndPanel.Visibility = FullDay.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         HalfPanel.Visibility = HalfDay.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         TimePanel.Visibility = TimeRange.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
@@ -103,7 +103,7 @@ public partial class AbsenceDialog : Window
         }
 
         DateTime start, end;
-        string? dayType;
+        string dayType;
         string? halfDayPeriod = null;
 
         if (FullDay.IsChecked == true)

@@ -187,9 +187,9 @@ public partial class HomeView : UserControl, IPage
         foreach (var (_, text, icon) in rules)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
-            var i = new MaterialIcon { Kind = icon, Width = 16, Height = 16 };
-            i.SetResourceReference(Control.ForegroundProperty, "Brush.Success");
-            row.Children.Add(i);
+            var symbol = new MaterialIcon { Kind = icon, Width = 16, Height = 16 };
+            symbol.SetResourceReference(Control.ForegroundProperty, "Brush.Success");
+            row.Children.Add(symbol);
             row.Children.Add(new TextBlock { Text = text, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
             AutoRules.Children.Add(row);
         }

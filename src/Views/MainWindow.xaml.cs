@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         // Cancelling the close keeps the process and tray icon alive; the window is only hidden.
         e.Cancel = true;
         SaveBounds();
-        ((App)Application.Current).HideMainWindow();
+        App.Current.HideMainWindow();
     }
 
     // Window bounds
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
     public void SaveBounds()
     {
         // Maximised or minimised bounds would restore as an oversized or off-screen normal window.
-        if (WindowState != WindowState.Normal) return;       // never persist maximized/minimized bounds
+        if (WindowState != WindowState.Normal) return;
         var settings = AppSettings.Current;
         settings.WindowLeft = Left;
         settings.WindowTop = Top;

@@ -143,7 +143,7 @@ public partial class SettingsView : UserControl, IPage
 
         // Check-in on logon only happens if the app starts with Windows, so turning it on also
         // turns on start with Windows.
-        if (sender == (object)InLogon && s.AutoCheckInOnLogon && !AutoStart.IsEnabled)
+        if (sender == InLogon && s.AutoCheckInOnLogon && !AutoStart.IsEnabled)
         {
             AutoStart.Set(true);
             Startup.IsChecked = true;
